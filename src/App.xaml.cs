@@ -113,12 +113,9 @@ namespace PcbInstaller
         public static bool Exists =>
             typeof(Payload).Assembly.GetManifestResourceInfo("payload.exe") != null;
 
-        private static string Meta(string key)
-        {
-            var v = typeof(Payload).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-                                            .FirstOrDefault(a => a.Key == key)?.Value;
-            return v ?? "";
-        }
+        private static string Meta(string key) =>
+            typeof(Payload).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+                                    .FirstOrDefault(a => a.Key == key)?.Value ?? "";
 
         // ===== Источник сетапа =====
         // Онлайн-сетап невеликий -> скачивается в %TEMP%; офлайн зашивает его в установщик.
